@@ -7,6 +7,7 @@
  * SettingsStore.DataDirectory.
  */
 using System.Diagnostics;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
@@ -87,10 +88,10 @@ public sealed class ProductAdapter : IProductAdapter
             // Names containing Administrator get Info severity and all others get Review.
             foreach(var line in admins.Output.Split('\n').Select(z=>z.Trim()).Where(z=>z!=""&&!z.StartsWith("Alias")&&!z.StartsWith("Comment")&&!z.StartsWith("Members")&&!z.StartsWith("-")&&!z.Contains("completed successfully"))) snap.Findings.Add(new Finding("Administrators",line,"Review","Member","Local Administrators group membership; review expected accounts without fear-based scoring.","Administrators",line.Contains("Administrator",StringComparison.OrdinalIgnoreCase)?"Info":"Review"));
             var tcp = await Command.Run("netstat.exe","-ano -p tcp",ct);
-            foreach(var l in tcp.Output.Split('\n')) { var p=Regex.Split(l.Trim(),@"\s+"); if(p.Length>=5&&p[0]=="TCP"&&p[3]=="LISTENING"&&int.TryParse(p[4],out int pid)) { var name=""; try{name=Process.GetProcessById(pid).ProcessName;}catch{} bool exposed=p[1].StartsWith("0.0.0.0:")||p[1].StartsWith("[::]:"); snap.Findings.Add(new Finding("Listeners",name==""?"PID "+pid:name,exposed?"Review":"Info",p[1],"Listening TCP socket. All-interface binding deserves review but is not automatically malicious.",pid.ToString(),exposed?"Review":"Info")); } }
+            foreach(var l in tcp.Output.Split('\n')) { var p=Regex.Split(l.Trim(),@"\s+"); if(p.Length>=5&&p[0]=="TCP"&&p[3]=="LISTENING"&&int.TryParse(p[4],out int pid)) { var name=""; try{using var owner=Process.GetProcessById(pid); name=owner.ProcessName;}catch{} bool exposed=p[1].StartsWith("0.0.0.0:")||p[1].StartsWith("[::]:"); snap.Findings.Add(new Finding("Listeners",name==""?"PID "+pid:name,exposed?"Review":"Info",p[1],"Listening TCP socket. All-interface binding deserves review but is not automatically malicious.",pid.ToString(),exposed?"Review":"Info")); } }
             // MainModule throws for processes this account cannot read. The catch for each process
             // skips those so the loop keeps going.
-            foreach(var proc in Process.GetProcesses()) try { var path=proc.MainModule?.FileName ?? ""; if(path.Contains(@"\Temp\",StringComparison.OrdinalIgnoreCase)||path.Contains(@"\AppData\Roaming\",StringComparison.OrdinalIgnoreCase)) snap.Findings.Add(new Finding("Process Evidence",proc.ProcessName,"Review","PID "+proc.Id,"Executable runs from a user-writable path; inspect signature/hash before drawing conclusions.",path,"Review")); } catch { }
+            foreach(var proc in Process.GetProcesses()) try { var path=proc.MainModule?.FileName ?? ""; if(path.Contains(@"\Temp\",StringComparison.OrdinalIgnoreCase)||path.Contains(@"\AppData\Roaming\",StringComparison.OrdinalIgnoreCase)) snap.Findings.Add(new Finding("Process Evidence",proc.ProcessName,"Review","PID "+proc.Id,"Executable runs from a user-writable path; inspect signature/hash before drawing conclusions.",path,"Review")); } catch { } finally { proc.Dispose(); }
             var disk=await Command.Run("manage-bde.exe","-status C:",ct);
             // If the output has no Protection Status line, the empty capture group is reported as
             // Unavailable. Only drive C: is checked.
@@ -134,12 +135,13 @@ public sealed class ProductAdapter : IProductAdapter
     /// The whole file is hashed as a stream, then a separate step tries to read an Authenticode
     /// signer certificate. If that inner step fails, the text stays Unsigned or unverifiable, the
     /// publisher stays empty, and the result still reports success. The outer catch turns read
-    /// errors into a failed result.
+    /// errors into a failed result. The inner step also fails when Windows does not verify the
+    /// signature, its chain and revocation through Trusted.
     /// </summary>
     private static ToolResult Hash(Finding? t)
     {
         if (t is null || !File.Exists(t.Path)) return new ToolResult(false,"Select a finding with an existing file path.","");
-        try { using var sha=SHA256.Create(); using var fs=File.OpenRead(t.Path); var hash=Convert.ToHexString(sha.ComputeHash(fs)); var sigState="Unsigned or unverifiable"; var publisher=""; try { var cert=new X509Certificate2(X509Certificate.CreateFromSignedFile(t.Path)); sigState="Signed"; publisher=cert.GetNameInfo(X509NameType.SimpleName,false); } catch { } return new ToolResult(true,"File evidence calculated.",$"SHA-256: {hash}\nSignature: {sigState}\nPublisher: {publisher}"); } catch(Exception ex){return new ToolResult(false,ex.Message,"");}
+        try { using var sha=SHA256.Create(); using var fs=File.OpenRead(t.Path); var hash=Convert.ToHexString(sha.ComputeHash(fs)); var sigState="Unsigned or unverifiable"; var publisher=""; try { var cert=new X509Certificate2(X509Certificate.CreateFromSignedFile(t.Path)); if(!Trusted(t.Path)) throw new CryptographicException("Authenticode signature not trusted."); sigState="Signed"; publisher=cert.GetNameInfo(X509NameType.SimpleName,false); } catch { } return new ToolResult(true,"File evidence calculated.",$"SHA-256: {hash}\nSignature: {sigState}\nPublisher: {publisher}"); } catch(Exception ex){return new ToolResult(false,ex.Message,"");}
     }
     /// <summary>
     /// The folder is created before netsh writes into it. The file name is fixed, so every export
@@ -173,6 +175,19 @@ public sealed class ProductAdapter : IProductAdapter
         // windowsdefender:. Failures become a false result instead of an exception.
         try { Process.Start(new ProcessStartInfo(target) { UseShellExecute = true }); return new ToolResult(true,msg,""); } catch(Exception ex){return new ToolResult(false,ex.Message,"");}
     }
+    /// <summary>
+    /// WinVerifyTrust with the generic Authenticode policy, no UI and revocation checks over the
+    /// chain; 0 means the file's signature is intact and its signer trusted.
+    /// </summary>
+    private static bool Trusted(string path)
+    {
+        var file=new TrustFile{Size=Marshal.SizeOf<TrustFile>(),Path=path}; var ptr=Marshal.AllocHGlobal(file.Size);
+        try { Marshal.StructureToPtr(file,ptr,false); var action=new Guid("00AAC56B-CD44-11d0-8CC2-00C04FD430EE"); var data=new TrustData{Size=Marshal.SizeOf<TrustData>(),Ui=2,Revocation=1,Choice=1,File=ptr,ProviderFlags=0x80}; return WinVerifyTrust(IntPtr.Zero,ref action,ref data)==0; }
+        finally { Marshal.DestroyStructure<TrustFile>(ptr); Marshal.FreeHGlobal(ptr); }
+    }
+    [DllImport("wintrust.dll")] private static extern int WinVerifyTrust(IntPtr window,ref Guid action,ref TrustData data);
+    [StructLayout(LayoutKind.Sequential,CharSet=CharSet.Unicode)] private struct TrustFile { public int Size; public string Path; public IntPtr Handle,Subject; }
+    [StructLayout(LayoutKind.Sequential)] private struct TrustData { public int Size; public IntPtr Policy,Sip; public int Ui,Revocation,Choice; public IntPtr File; public int State; public IntPtr StateData,Url; public int ProviderFlags,Context; public IntPtr Settings; }
     /// <summary>
     /// A missing property gives empty text rather than an exception.
     /// </summary>

@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using Microsoft.Win32;
 using Xunit;
 
@@ -102,6 +104,11 @@ public class ProductAdapterTests : StandInTest
         var hashed=await adapter.RunAsync("hash-selected",Found(file),settings);
         Assert.True(hashed.Success);
         Assert.StartsWith("SHA-256: BA7816BF8F01CFEA414140DE5DAE2223B00361A396177A9CB410FF61F20015AD\nSignature: Unsigned or unverifiable",hashed.Output);
+        using var key=RSA.Create();
+        using var untrusted=new CertificateRequest("CN=Sample Publisher",key,HashAlgorithmName.SHA256,RSASignaturePadding.Pkcs1).CreateSelfSigned(DateTimeOffset.Now.AddDays(-1),DateTimeOffset.Now.AddDays(1));
+        File.WriteAllBytes(file,untrusted.Export(X509ContentType.Cert));
+        hashed=await adapter.RunAsync("hash-selected",Found(file),settings);
+        Assert.EndsWith("\nSignature: Unsigned or unverifiable\nPublisher: ",hashed.Output);
     }
 
     [Fact]
