@@ -135,13 +135,13 @@ public sealed class ProductAdapter : IProductAdapter
     /// The whole file is hashed as a stream, then a separate step tries to read an Authenticode
     /// signer certificate. If that inner step fails, the text stays Unsigned or unverifiable, the
     /// publisher stays empty, and the result still reports success. The outer catch turns read
-    /// errors into a failed result. The inner step also fails when Windows does not verify the
+    /// errors into a failed result. Signed and the publisher are set only when Windows verifies the
     /// signature, its chain and revocation through Trusted.
     /// </summary>
     private static ToolResult Hash(Finding? t)
     {
         if (t is null || !File.Exists(t.Path)) return new ToolResult(false,"Select a finding with an existing file path.","");
-        try { using var sha=SHA256.Create(); using var fs=File.OpenRead(t.Path); var hash=Convert.ToHexString(sha.ComputeHash(fs)); var sigState="Unsigned or unverifiable"; var publisher=""; try { var cert=new X509Certificate2(X509Certificate.CreateFromSignedFile(t.Path)); if(!Trusted(t.Path)) throw new CryptographicException("Authenticode signature not trusted."); sigState="Signed"; publisher=cert.GetNameInfo(X509NameType.SimpleName,false); } catch { } return new ToolResult(true,"File evidence calculated.",$"SHA-256: {hash}\nSignature: {sigState}\nPublisher: {publisher}"); } catch(Exception ex){return new ToolResult(false,ex.Message,"");}
+        try { using var sha=SHA256.Create(); using var fs=File.OpenRead(t.Path); var hash=Convert.ToHexString(sha.ComputeHash(fs)); var sigState="Unsigned or unverifiable"; var publisher=""; try { var cert=new X509Certificate2(X509Certificate.CreateFromSignedFile(t.Path)); if(Trusted(t.Path)) { sigState="Signed"; publisher=cert.GetNameInfo(X509NameType.SimpleName,false); } } catch { } return new ToolResult(true,"File evidence calculated.",$"SHA-256: {hash}\nSignature: {sigState}\nPublisher: {publisher}"); } catch(Exception ex){return new ToolResult(false,ex.Message,"");}
     }
     /// <summary>
     /// The folder is created before netsh writes into it. The file name is fixed, so every export
