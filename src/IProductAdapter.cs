@@ -12,5 +12,5 @@ public interface IProductAdapter
     string InventoryTitle { get; }
     IReadOnlyList<ToolSpec> Tools { get; }
     Task<ScanSnapshot> ScanAsync(ForgeSettings s, CancellationToken ct = default);
-    Task<ToolResult> RunAsync(string id, Finding? t, ForgeSettings s, CancellationToken ct = default);
+    Task<ToolResult> RunAsync(string id, Finding? selected, ForgeSettings s, CancellationToken ct = default);
 }

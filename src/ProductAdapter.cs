@@ -109,7 +109,7 @@ public sealed class ProductAdapter : IProductAdapter
     /// starting anything when it does not exist. ScanType 3 with -File is the MpCmdRun custom scan
     /// of that path.
     /// </summary>
-    public async Task<ToolResult> RunAsync(string id, Finding? t, ForgeSettings s, CancellationToken ct = default) => id switch
+    public async Task<ToolResult> RunAsync(string id, Finding? selected, ForgeSettings s, CancellationToken ct = default) => id switch
     {
         "defender-status" => await PsReport("defender-status", "Get-MpComputerStatus;Get-MpPreference", ct),
         "threat-history" => await PsReport("defender-threat-history", "Get-MpThreatDetection|Select-Object *|ConvertTo-Json -Depth 5", ct),
@@ -117,9 +117,9 @@ public sealed class ProductAdapter : IProductAdapter
         "quick-scan" => await Command.Run("powershell.exe","-NoProfile -Command \"Start-MpScan -ScanType QuickScan\"",ct),
         "full-scan" => await Command.Run("powershell.exe","-NoProfile -Command \"Start-MpScan -ScanType FullScan\"",ct),
         "offline-scan" => await Command.Run("powershell.exe","-NoProfile -Command \"Start-MpWDOScan\"",ct),
-        "scan-selected" => t is null || !File.Exists(t.Path) ? new ToolResult(false,"Select a finding with an existing file path.","") : await Command.Run("MpCmdRun.exe","-Scan -ScanType 3 -File \"" + t.Path + "\"",ct),
+        "scan-selected" => selected is null || !File.Exists(selected.Path) ? new ToolResult(false,"Select a finding with an existing file path.","") : await Command.Run("MpCmdRun.exe","-Scan -ScanType 3 -File \"" + selected.Path + "\"",ct),
         "scan-folder" => string.IsNullOrWhiteSpace(s.Root) || !Directory.Exists(s.Root) ? new ToolResult(false,"Configure an existing folder in Root/scope first.","") : await Command.Run("MpCmdRun.exe","-Scan -ScanType 3 -File \"" + s.Root + "\"",ct),
-        "hash-selected" => Hash(t),
+        "hash-selected" => Hash(selected),
         "connections-report" => await PsReport("network-connections", "Get-NetTCPConnection|Select-Object LocalAddress,LocalPort,RemoteAddress,RemotePort,State,OwningProcess,@{n='Process';e={(Get-Process -Id $_.OwningProcess -ErrorAction SilentlyContinue).ProcessName}}|Sort-Object State,LocalPort|Format-Table -AutoSize", ct),
         "persistence-report" => await PsReport("persistence", "$run=@(Get-ItemProperty 'HKCU:\\Software\\Microsoft\\Windows\\CurrentVersion\\Run','HKLM:\\Software\\Microsoft\\Windows\\CurrentVersion\\Run' -ErrorAction SilentlyContinue);$tasks=Get-ScheduledTask|Where-Object State -ne Disabled|Select TaskPath,TaskName,State;$services=Get-CimInstance Win32_Service|Where StartMode -eq Auto|Select Name,State,StartName,PathName;[pscustomobject]@{Run=$run;Tasks=$tasks;AutoServices=$services}|ConvertTo-Json -Depth 6", ct),
         "firewall-rules" => await PsReport("firewall-rules", "Get-NetFirewallProfile;Get-NetFirewallRule|Select DisplayName,Enabled,Direction,Action,Profile,PolicyStoreSourceType|Format-Table -AutoSize", ct),
@@ -138,10 +138,10 @@ public sealed class ProductAdapter : IProductAdapter
     /// errors into a failed result. Signed and the publisher are set only when Windows verifies the
     /// signature, its chain and revocation through Trusted.
     /// </summary>
-    private static ToolResult Hash(Finding? t)
+    private static ToolResult Hash(Finding? selected)
     {
-        if (t is null || !File.Exists(t.Path)) return new ToolResult(false,"Select a finding with an existing file path.","");
-        try { using var sha=SHA256.Create(); using var fs=File.OpenRead(t.Path); var hash=Convert.ToHexString(sha.ComputeHash(fs)); var sigState="Unsigned or unverifiable"; var publisher=""; try { var cert=new X509Certificate2(X509Certificate.CreateFromSignedFile(t.Path)); if(Trusted(t.Path)) { sigState="Signed"; publisher=cert.GetNameInfo(X509NameType.SimpleName,false); } } catch { } return new ToolResult(true,"File evidence calculated.",$"SHA-256: {hash}\nSignature: {sigState}\nPublisher: {publisher}"); } catch(Exception ex){return new ToolResult(false,ex.Message,"");}
+        if (selected is null || !File.Exists(selected.Path)) return new ToolResult(false,"Select a finding with an existing file path.","");
+        try { using var sha=SHA256.Create(); using var fs=File.OpenRead(selected.Path); var hash=Convert.ToHexString(sha.ComputeHash(fs)); var sigState="Unsigned or unverifiable"; var publisher=""; try { var cert=new X509Certificate2(X509Certificate.CreateFromSignedFile(selected.Path)); if(Trusted(selected.Path)) { sigState="Signed"; publisher=cert.GetNameInfo(X509NameType.SimpleName,false); } } catch { } return new ToolResult(true,"File evidence calculated.",$"SHA-256: {hash}\nSignature: {sigState}\nPublisher: {publisher}"); } catch(Exception ex){return new ToolResult(false,ex.Message,"");}
     }
     /// <summary>
     /// The folder is created before netsh writes into it. The file name is fixed, so every export
