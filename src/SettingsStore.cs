@@ -15,27 +15,27 @@ public static class SettingsStore
     /// no effect in a running process.
     /// </summary>
     private static readonly string Dir=Environment.GetEnvironmentVariable("SECURITYFORGE_DATA") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"VALDETIX Software","SecurityForge Ultimate");
-    private static readonly string Settings=Path.Combine(Dir,"settings.json");
-    private static readonly string History=Path.Combine(Dir,"history.json");
+    private static readonly string SettingsFile=Path.Combine(Dir,"settings.json");
+    private static readonly string HistoryFile=Path.Combine(Dir,"history.json");
     private static readonly string SnapshotFile=Path.Combine(Dir,"snapshot.json");
     public static string DataDirectory=>Dir;
     public static ForgeSettings Load()
     {
-        try{return File.Exists(Settings)?JsonSerializer.Deserialize<ForgeSettings>(File.ReadAllText(Settings))??new():new();}catch{return new();}
+        try{return File.Exists(SettingsFile)?JsonSerializer.Deserialize<ForgeSettings>(File.ReadAllText(SettingsFile))??new():new();}catch{return new();}
     }
     public static void Save(ForgeSettings s)
     {
-        Directory.CreateDirectory(Dir);File.WriteAllText(Settings,JsonSerializer.Serialize(s,new JsonSerializerOptions{WriteIndented=true}));
+        Directory.CreateDirectory(Dir);File.WriteAllText(SettingsFile,JsonSerializer.Serialize(s,new JsonSerializerOptions{WriteIndented=true}));
     }
     public static List<ActionRecord> LoadHistory()
     {
-        try{return File.Exists(History)?JsonSerializer.Deserialize<List<ActionRecord>>(File.ReadAllText(History))??new():new();}catch{return new();}
+        try{return File.Exists(HistoryFile)?JsonSerializer.Deserialize<List<ActionRecord>>(File.ReadAllText(HistoryFile))??new():new();}catch{return new();}
     }
     public static void Add(ActionRecord a)
     {
         // The newest record goes first and the list is cut to 1000, so the oldest records drop
         // off. The whole file is read and rewritten on every call.
-        var list=LoadHistory();list.Insert(0,a);if(list.Count>1000)list=list.Take(1000).ToList();Directory.CreateDirectory(Dir);File.WriteAllText(History,JsonSerializer.Serialize(list,new JsonSerializerOptions{WriteIndented=true}));
+        var list=LoadHistory();list.Insert(0,a);if(list.Count>1000)list=list.Take(1000).ToList();Directory.CreateDirectory(Dir);File.WriteAllText(HistoryFile,JsonSerializer.Serialize(list,new JsonSerializerOptions{WriteIndented=true}));
     }
     public static void Snapshot(ScanSnapshot s)
     {
